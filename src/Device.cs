@@ -44,7 +44,7 @@ namespace ZenleZa
                     res = await response.Content.ReadAsStringAsync();
                 }
 
-            }catch(HttpRequestException _)
+            }catch(Exception e) when (e is HttpRequestException or TaskCanceledException)
             {
                 return this;
             }

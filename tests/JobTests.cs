@@ -96,6 +96,12 @@ namespace ZenleZa.Tests
             Assert.False((await new Device { IP = otherIp }.Process(hc)).IsTALVIRIO);
             Assert.False((await new Device { IP = emptyIp }.Process(hc)).IsTALVIRIO);
             Assert.False((await new Device { IP = "127.0.0.1:" + FreePort() }.Process(hc)).IsTALVIRIO);
+
+            TcpListener silent = new(IPAddress.Loopback, 0);
+            silent.Start();
+            using HttpClient impatient = new() { Timeout = TimeSpan.FromMilliseconds(500) };
+            Assert.False((await new Device { IP = silent.LocalEndpoint.ToString() }.Process(impatient)).IsTALVIRIO);
+            silent.Stop();
         }
 
         [Fact]
