@@ -62,7 +62,7 @@ namespace ZenleZa
             catch (Exception e)
             {
                 Console.WriteLine(e);
-                return new List<string>();
+                rs = tasks.Where(t => t.IsCompletedSuccessfully).Select(t => t.Result).ToArray();
             }
             
             return (from r in rs

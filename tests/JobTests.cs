@@ -72,6 +72,8 @@ namespace ZenleZa.Tests
             Assert.Contains("Failed. No valid IPv4 addresses.", output.ToString());
 
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, await Common.GetOnlineIPv4(new List<string> { "127.0.0.1", "127.0.0.2" }));
+            // The loopback broadcast address cannot be pinged: the others still count.
+            Assert.Equal(new[] { "127.255.255.254" }, await Common.GetOnlineIPv4(new List<string> { "127.255.255.254", "127.255.255.255" }));
         }
 
         [Fact]
