@@ -49,9 +49,11 @@ namespace ZenleZa
             PingReply[] rs = null;
 
             List<Task<PingReply>> tasks = new();
+            List<Ping> pings = new();
             foreach (var ip in ipCollection)
             {
-                tasks.Add(new Ping().SendPingAsync(ip, 8000));
+                pings.Add(new Ping());
+                tasks.Add(pings.Last().SendPingAsync(ip, 8000));
                 await Task.Delay(50);
             }
 
@@ -64,6 +66,7 @@ namespace ZenleZa
                 Console.WriteLine(e);
                 rs = tasks.Where(t => t.IsCompletedSuccessfully).Select(t => t.Result).ToArray();
             }
+            pings.ForEach(p => p.Dispose());
             
             return (from r in rs
                     where r.Status == IPStatus.Success
