@@ -84,7 +84,7 @@ namespace ZenleZa
             ServicePointManager.EnableDnsRoundRobin = true;
             ServicePointManager.ReusePort = true;
             ServicePointManager.DefaultConnectionLimit = 256;
-            ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) => true;
+            ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
         }
 
         static public bool IsZeroConfAllowed()

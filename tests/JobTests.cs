@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -34,6 +35,7 @@ namespace ZenleZa.Tests
             Assert.Contains("Enter IPv4 range (e.g. 192.168.1.11-13)", text);
             Assert.Contains("1 address(es) answered: 127.0.0.1", text);
             Assert.EndsWith("No device found." + Environment.NewLine, text);
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
         }
 
         [Fact]
