@@ -148,39 +148,39 @@ namespace ZenleZa
             string matchSingleIP = @"\b(22[0-3]|2[01][0-9]|[1]+[0-9][0-9]?|[1-9]+\d{0,1})\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\Z";
             string matchIPSubnet = @"\A(22[0-3]|2[01][0-9]|[1]+[0-9][0-9]?|[1-9]+\d{0,1})\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\.{0,1}\Z";
             string matchIPRangePattern = @"\A(22[0-3]|2[01][0-9]|[1]+[0-9][0-9]?|[1-9]+\d{0,1})\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\.((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))-((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?))\Z";
-            List<string> subnet = new();
+            List<string> addresses = new();
 
-            while (subnet.Count == 0)
+            while (addresses.Count == 0)
             {
                 Console.Write("Enter IP/subnet/range: ");
                 string input = Console.ReadLine() ?? "";
 
-                Match mS = Regex.Match(input, matchSingleIP);
-                if (mS.Success)
+                Match singleMatch = Regex.Match(input, matchSingleIP);
+                if (singleMatch.Success)
                 {
-                    subnet.Add(mS.Value);
+                    addresses.Add(singleMatch.Value);
                     break;
                 }
 
-                Match matchIPRange = Regex.Match(input, matchIPSubnet);
-                if (matchIPRange.Success)
+                Match subnetMatch = Regex.Match(input, matchIPSubnet);
+                if (subnetMatch.Success)
                 {
                     Enumerable.Range(0, 255).ToList().ForEach(num => {
-                        string ip_next = $"{matchIPRange.Groups[1].Value}.{matchIPRange.Groups[2].Value}.{matchIPRange.Groups[3].Value}.{num}";
-                        subnet.Add(ip_next);
+                        string ip_next = $"{subnetMatch.Groups[1].Value}.{subnetMatch.Groups[2].Value}.{subnetMatch.Groups[3].Value}.{num}";
+                        addresses.Add(ip_next);
                     });
                     break;
                 }
 
-                Match mayIPRangeSmall = Regex.Match(input, matchIPRangePattern);
-                if (mayIPRangeSmall.Success)
+                Match rangeMatch = Regex.Match(input, matchIPRangePattern);
+                if (rangeMatch.Success)
                 {
-                    int n1 = int.Parse(mayIPRangeSmall.Groups[4].Value);
-                    int n2 = int.Parse(mayIPRangeSmall.Groups[5].Value);
+                    int n1 = int.Parse(rangeMatch.Groups[4].Value);
+                    int n2 = int.Parse(rangeMatch.Groups[5].Value);
                     Enumerable.Range(Math.Min(n1, n2), Math.Abs(n2 - n1) + 1).ToList().ForEach(num =>
                     {
-                        string ip_next = $"{mayIPRangeSmall.Groups[1].Value}.{mayIPRangeSmall.Groups[2].Value}.{mayIPRangeSmall.Groups[3].Value}.{num}";
-                        subnet.Add(ip_next);
+                        string ip_next = $"{rangeMatch.Groups[1].Value}.{rangeMatch.Groups[2].Value}.{rangeMatch.Groups[3].Value}.{num}";
+                        addresses.Add(ip_next);
                     });
                     break;
                 }
@@ -190,13 +190,13 @@ namespace ZenleZa
                 Console.ResetColor();
             }
 
-            if (!IsZeroConfAllowed() && subnet[0].StartsWith("169.254."))
+            if (!IsZeroConfAllowed() && addresses[0].StartsWith("169.254."))
             {
                 Console.WriteLine("Scan cancelled [NetworkAdapter must be in DHCP/APIPA mode]");
                 return new List<string>();
             }
 
-            return subnet;
+            return addresses;
         }
 
         public static readonly string Description = "\n----------------------------------------------------------------------" +
