@@ -54,29 +54,21 @@ namespace ZenleZa
             // other manufacturers are never parsed.
             if (res.Contains("<manufacturer>TALVIRIO</manufacturer>"))
             {
-                string[] p = new string[8];
                 // Each field below is read with an absolute /module/... path, so it is found only
                 // when the root element is named module.
                 XElement doc = XDocument.Parse(res)?.Root ?? new XElement("");
-                p[3] = doc.XPathSelectElement("/module/name")?.Value ?? "";
+                DeviceType = doc.XPathSelectElement("/module/name")?.Value ?? "";
                 // When display-name is absent, Name falls back to the model name, so Name is never
                 // null on this path.
-                p[5] = doc.XPathSelectElement("/module/display-name")?.Value ?? p[3];
-                p[4] = doc.XPathSelectElement("/module/hwid")?.Value;
-                p[6] = doc.XPathSelectElement("/module/swversion")?.Value;
-                p[1] = doc.XPathSelectElement("/module/base")?.Value;
-                p[2] = doc.XPathSelectElement("/module/slot")?.Value;
+                Name = doc.XPathSelectElement("/module/display-name")?.Value ?? DeviceType;
+                HWID = doc.XPathSelectElement("/module/hwid")?.Value;
+                SW = doc.XPathSelectElement("/module/swversion")?.Value;
+                Base = doc.XPathSelectElement("/module/base")?.Value;
+                Slot = doc.XPathSelectElement("/module/slot")?.Value;
 
-
-                DeviceType = p[3];
-                Name = p[5];
-                HWID = p[4];
-                Base = p[1];
-                Slot = p[2];
                 // For base 2 and slot 5 this gives "B2_S5". A missing base or slot leaves its part
                 // empty, for example "B_S5".
-                Position = "B" + p[1] + "_S" + p[2];
-                SW = p[6];
+                Position = "B" + Base + "_S" + Slot;
                 IsTALVIRIO = true;
             }
 
