@@ -131,12 +131,8 @@ namespace ZenleZa
 
             Console.WriteLine("Your IPv4 addresses:");
 
-            networkInterfaces.Cast<NetworkInterface>()
-                .Select(ni => new { ni, ni.GetIPProperties().UnicastAddresses })
-                .Select(o => new { o, description = o.ni.Description })
-                .Select(o => new { o, name = o.o.ni.Name })
-                .Select(o => new { o, ip4 = o.o.o.ni.GetIPProperties().UnicastAddresses.FirstOrDefault(p => p.Address.AddressFamily == AddressFamily.InterNetwork)?.Address })
-                .Select(o => new { o.ip4, o.o.name, o.o.o.description })
+            networkInterfaces
+                .Select(ni => new { ip4 = ni.GetIPProperties().UnicastAddresses.FirstOrDefault(p => p.Address.AddressFamily == AddressFamily.InterNetwork)?.Address, name = ni.Name })
                 .ToList()
                 .ForEach(x => Console.WriteLine($"{x.ip4,-15} ({x.name})"));
 
