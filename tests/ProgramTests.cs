@@ -14,12 +14,12 @@ using Xunit;
 namespace ZenleZa.Tests
 {
     // One class, so that no two tests share the redirected console at the same time.
-    public class JobTests
+    public class ProgramTests
     {
         readonly HttpClient hc = new();
         readonly StringWriter output = new();
 
-        public JobTests()
+        public ProgramTests()
         {
             Console.SetOut(output);
         }
